@@ -54,10 +54,11 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
             // reads back.
             cspParams.KeyNumber = (int)KeyNumber.Signature;
 
-            // Constructing the provider with a named container creates and persists the key; the
-            // empty body is enough.
+            // A named container's key is made and stored when the provider is first used, so the
+            // key is asked to persist in the key store.
             using (var rsa = new RSACryptoServiceProvider(_keySize, cspParams))
             {
+                rsa.PersistKeyInCsp = true;
             }
 
             /*progress update*/this.Progress = 90;

@@ -160,9 +160,9 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 
 					if (!string.IsNullOrEmpty(removeExtension))
 					{
-						// Changing the extension to empty strips the last extension, e.g.
-						// "data.txt.pgp" becomes "data.txt."; the output name is built from this.
-						tempCryptographyFile = Path.ChangeExtension(tempCryptographyFile, string.Empty);
+						// Removing the extension strips the last one, e.g. "data.txt.pgp" becomes
+						// "data.txt"; the output name is built from this.
+						tempCryptographyFile = Path.ChangeExtension(tempCryptographyFile, null);
 					}
 
 					fileConstruct.Destination = GenerateOutputFileName(

@@ -7,7 +7,6 @@ using System.Xml.Serialization;
 
 using BelveNex.Plugins.Runtime;
 using BelveNex.Plugins.Types;
-using BelveNex.Plugins.Utilities;
 
 using BelveNex.Plugins.Cryptography.Actions;
 using BelveNex.Plugins.Cryptography.Client;
@@ -172,10 +171,10 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                         fileClearConstruct.Recipient = recipientKeys.ToString();
 
                         string destFileName = fileClearConstruct.Source;
-                        // ChangeExtension with an empty string removes the last extension but
-                        // leaves the trailing dot. For example, "a.txt.pgp" becomes "a.txt.".
+                        // ChangeExtension with null removes the last extension. For example,
+                        // "a.txt.pgp" becomes "a.txt".
                         if (!string.IsNullOrEmpty(removeExtension))
-                            destFileName = Path.ChangeExtension(destFileName, string.Empty);
+                            destFileName = Path.ChangeExtension(destFileName, null);
 
                         fileClearConstruct.Destination = GenerateOutputFileName(
                             rSource,
@@ -264,7 +263,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 
                             string destFileName = fileClearConstruct.Source;
                             if (!string.IsNullOrEmpty(removeExtension))
-                                destFileName = Path.ChangeExtension(destFileName, string.Empty);
+                                destFileName = Path.ChangeExtension(destFileName, null);
 
                             fileClearConstruct.Destination = GenerateOutputFileName(
                                 rSource,
@@ -378,7 +377,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 
                         string destFileName = fileClearConstruct.Source;
                         if (!string.IsNullOrEmpty(removeExtension))
-                            destFileName = Path.ChangeExtension(destFileName, string.Empty);
+                            destFileName = Path.ChangeExtension(destFileName, null);
 
                         fileClearConstruct.Destination = GenerateOutputFileName(
                             rSource,
@@ -387,7 +386,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                             binder.PreserveFolderStructure);
 
                         // On this path the removeExtension value is appended after the extension
-                        // is stripped. For example, "a.enc" with ".txt" becomes "a..txt".
+                        // is stripped. For example, "a.enc" with ".txt" becomes "a.txt".
                         if (!string.IsNullOrEmpty(removeExtension))
                         {
                             fileClearConstruct.Destination += removeExtension;

@@ -6,7 +6,6 @@ using System.Xml.Serialization;
 
 using BelveNex.Plugins.Runtime;
 using BelveNex.Plugins.Types;
-using BelveNex.Plugins.Utilities;
 
 using BelveNex.Plugins.Cryptography.Actions;
 using BelveNex.Plugins.Cryptography.Client;

@@ -154,9 +154,9 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                             string destFile = fc.Source;//BEP-2525
                             if (!string.IsNullOrEmpty(removeExtension))
                             {
-                                // ChangeExtension with an empty string strips the extension but
-                                // leaves a trailing dot, e.g. "a.txt.sig" becomes "a.txt.".
-                                destFile = Path.ChangeExtension(destFile, string.Empty);
+                                // ChangeExtension with null strips the extension, e.g. "a.txt.sig"
+                                // becomes "a.txt".
+                                destFile = Path.ChangeExtension(destFile, null);
                             }
                             // The output name is built from the original source pattern so the
                             // folder structure can be kept relative to it.
