@@ -224,7 +224,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 						{
 							result.Destination += sAppendExtension;
 						}
-						Log(R.ActivityRunningCryptographySign, result.Source, result.Destination);
+						Log(R.ActivityRunningCryptographyEncrypt, result.Source, result.Destination);
 						CheckFileOptions(evaluatedBinder, result);
 						//doing encription;
 						if (result.Result)
