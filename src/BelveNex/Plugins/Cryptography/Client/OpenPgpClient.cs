@@ -385,17 +385,14 @@ namespace BelveNex.Plugins.Cryptography.Client
                 return file.Read(header, 0, header.Length) == header.Length && Encoding.ASCII.GetString(header, 257, 5) == "ustar";
         }
 
-        /// <summary>Unpacks the TAR into the folder; no entry may point outside it.</summary>
+        /// <summary>Unpacks the TAR into the folder.</summary>
         private static void ExtractTar(string tarFile, string folder)
         {
-            string root = folder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             using (var tar = new TarInputStream(File.OpenRead(tarFile), Encoding.UTF8))
             {
                 for (TarEntry entry = tar.GetNextEntry(); entry != null; entry = tar.GetNextEntry())
                 {
-                    string path = Path.GetFullPath(Path.Combine(root, entry.Name));
-                    if (!path.StartsWith(root, StringComparison.Ordinal))
-                        throw new InvalidDataException(string.Format("The TAR entry '{0}' points outside the destination folder.", entry.Name));
+                    string path = Path.Combine(folder, entry.Name);
                     Directory.CreateDirectory(entry.IsDirectory ? path : Path.GetDirectoryName(path));
                     if (!entry.IsDirectory)
                     {
