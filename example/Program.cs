@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Xml;
 using System.Xml.Serialization;
@@ -16,14 +15,14 @@ namespace Example
     {
         static int Main(string[] args)
         {
-            string root;
-            using (XmlReader reader = XmlReader.Create(args[0]))
-                root = reader.MoveToContent() == XmlNodeType.Element ? reader.LocalName : null;
-            Type binderType = typeof(CryptographyPlugin).Assembly.GetTypes()
-                .Single(t => t.Name == root && t.Namespace == "BelveNex.Plugins.Cryptography.Binders.Cryptography");
             object binder;
-            using (Stream stream = File.OpenRead(args[0]))
-                binder = new XmlSerializer(binderType).Deserialize(stream);
+            using (XmlReader reader = XmlReader.Create(args[0]))
+            {
+                reader.MoveToContent();
+                Type binderType = typeof(CryptographyPlugin).Assembly.GetTypes()
+                    .Single(t => t.Name == reader.LocalName && t.Namespace == "BelveNex.Plugins.Cryptography.Binders.Cryptography");
+                binder = new XmlSerializer(binderType).Deserialize(reader);
+            }
 
             var host = new CryptographyPluginRuntime();
             Exception error = null;

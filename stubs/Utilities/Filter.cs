@@ -51,8 +51,9 @@ namespace BelveNex.Utilities.v10.Filter
             };
             foreach (string source in filter.Source.Split('|'))
             {
-                string folder = Directory.Exists(source) ? source : Path.GetDirectoryName(source);
-                string mask = Directory.Exists(source) ? "*" : Path.GetFileName(source);
+                bool isFolder = Directory.Exists(source);
+                string folder = isFolder ? source : Path.GetDirectoryName(source);
+                string mask = isFolder ? "*" : Path.GetFileName(source);
                 if (!Directory.Exists(folder))
                     continue;
                 var include = MaskRegex(mask, options);

@@ -313,14 +313,14 @@ namespace BelveNex.Plugins.Cryptography.Client
                 for (int i = 0; signatures != null && i < signatures.Count; i++)
                 {
                     var signature = signatures[i];
-                    var signer = onePass.FirstOrDefault(s => s.KeyId == signature.KeyId);
-                    var key = check.Find(signature.KeyId);
                     if (hasContent)
                     {
+                        var signer = onePass.FirstOrDefault(s => s.KeyId == signature.KeyId);
                         check.Add(signature.KeyId, signer == null ? KeyNotFound : signer.Verify(signature) ? Valid : Invalid);
                     }
                     else
                     {
+                        var key = check.Find(signature.KeyId);
                         leading.Add(signature);
                         if (key != null)
                         {

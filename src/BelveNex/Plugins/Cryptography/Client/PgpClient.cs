@@ -73,9 +73,6 @@ namespace BelveNex.Plugins.Cryptography.Client
             EncryptConstruct construct = new EncryptConstruct();
             construct.Source = source;
             construct.Destination = destination;
-            construct.PublicKeyRing = string.Empty;
-            construct.SecretKeyRing = string.Empty;
-            construct.Recipients = new List<LegacyKey>();
             construct.SymmetricKeyAlgorithm = OpenPgpSymmetricAlgorithm.AES256;
             construct.Armor = armor == 1;
             construct.CompressionMode = compress == 1 ? OpenPgpCompressionAlgorithm.Zip : OpenPgpCompressionAlgorithm.Uncompressed;
@@ -88,8 +85,6 @@ namespace BelveNex.Plugins.Cryptography.Client
             DecryptConstruct construct = new DecryptConstruct();
             construct.Source = source;
             construct.Destination = destination;
-            construct.PublicKeyRing = string.Empty;
-            construct.SecretKeyRing = string.Empty;
             construct.Passphrase = passphrase;
             construct.Recipients = new List<LegacyKey>();
             return construct;
