@@ -209,7 +209,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 					}
 					else
 					{
-						string strGenFileName = ResolveFileName(strFileSearchPattern, Path.GetFileName(InputFile));
+						string strGenFileName = ResolveFileName(strFileNameOnly + strFileExtension, Path.GetFileName(InputFile));
 						strFileName += strGenFileName;
 					}
 				}
@@ -258,8 +258,8 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 						if (printRestOfTheCharacters && i < fileName.Length && !regExpr.EndsWith("*"))
 						{
 							// With text after the '*', the input tail is appended from the current
-							// output position. Example: "x*" on "abc" gives "x" then "bc", i.e.
-							// "xbc".
+							// output position. Example: "x*.txt" on "abc.txt" gives "x" then "bc", i.e.
+							// "xbc.txt".
 							outputFileName.Append(fileName.Substring(outputFilechrPosition, fileName.Length - i));
 							outputFilechrPosition += fileName.Length - i;
 							printRestOfTheCharacters = false;
@@ -267,13 +267,13 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 						else
 						{
 							outputFileName.Append(fileName);
+							outputFilechrPosition += fileName.Length;
 							printRestOfTheCharacters = false;
 						}
 					}
 					else
 					{
-						// Literal characters are inserted at the tracked position, which can put
-						// them ahead of text already appended by '*'.
+						// Literal characters are inserted at the tracked position.
 						outputFileName.Insert(outputFilechrPosition, regExpr[i].ToString());
 						outputFilechrPosition++;
 					}

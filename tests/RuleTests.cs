@@ -21,13 +21,14 @@ namespace Tests
         [Fact]
         public void FileSelectionMasksExclusionsCaseAndSubfolders()
         {
-            string f = Steps.WithFiles("a.txt", "b.TXT", "c.log", "d.dat", "skip.txt", "sub/e.txt");
+            string f = Steps.WithFiles("a.txt", "b.TXT", "c.log", "d.dat", "skip.txt", "sub/e.txt", "README");
             string source = f + "/*.txt|" + f + "/c.log|" + f + "/a.*";
             Assert.Equal(new[] { "a.txt", "b.TXT", "c.log", "skip.txt" }, Select(source, new EncryptBinder()));
             Assert.Equal(new[] { "a.txt", "c.log", "skip.txt" }, Select(source, new EncryptBinder { MatchCase = true }));
             Assert.Equal(new[] { "a.txt", "b.TXT" }, Select(source, new EncryptBinder { ExcludeMask = "skip*", ExcludeRegularExpression = "^c" }));
             Assert.Equal(new[] { "a.txt", "b.TXT", "c.log", "e.txt", "skip.txt" }, Select(source, new EncryptBinder { IncludeSubFolders = true }));
             Assert.Empty(Select(f + "/*.none", new EncryptBinder()));
+            Assert.Contains("README", Select(f + "/*.*", new EncryptBinder()));
         }
 
         [Fact]
@@ -58,6 +59,14 @@ namespace Tests
             Assert.Equal(f + "/out/s1/s2/ab.txt", Slashes(runtime.GenerateOutputFileName(f + "/in/*.txt|" + f + "/x/*.txt", input, f + "/out/*.*", true)));
             Assert.True(Directory.Exists(f + "/out/s1/s2"));
             Assert.Equal("out.txt", runtime.ResolveFileName("out", "ab.txt"));
+            string report = f + "/in/report.txt", a = f + "/in/a.txt";
+            Assert.Equal(f + "/out/backup_report.pgp", Slashes(runtime.GenerateOutputFileName(f + "/in/*.txt", report, f + "/out/backup_*.pgp", false)));
+            Assert.Equal(f + "/out/backup_a.pgp", Slashes(runtime.GenerateOutputFileName(f + "/in/*.txt", a, f + "/out/backup_*.pgp", false)));
+            Assert.Equal(f + "/out/report_enc.txt", Slashes(runtime.GenerateOutputFileName(f + "/in/*.txt", report, f + "/out/*_enc.*", false)));
+            Assert.Equal(f + "/out/a_enc.txt", Slashes(runtime.GenerateOutputFileName(f + "/in/*.txt", a, f + "/out/*_enc.*", false)));
+            Assert.Equal(f + "/out/re_ort.txt", Slashes(runtime.GenerateOutputFileName(f + "/in/*.txt", report, f + "/out/??_*.*", false)));
+            Assert.Equal(f + "/out/xe.txt", Slashes(runtime.GenerateOutputFileName(f + "/in/*.txt", report, f + "/out/x?.*", false)));
+            Assert.Equal(f + "/out/x.txt", Slashes(runtime.GenerateOutputFileName(f + "/in/*.txt", a, f + "/out/x?.*", false)));
         }
 
         private FileConstruct Check(EncryptBinder options, string source, string destination)

@@ -78,10 +78,14 @@ namespace BelveNex.Utilities.v10.Filter
             return files;
         }
 
-        /// <summary>One or more ';' or '|' separated masks as one anchored expression.</summary>
+        /// <summary>
+        /// One or more ';' or '|' separated masks as one anchored expression. A mask ending in ".*"
+        /// also takes names without an extension.
+        /// </summary>
         private static Regex MaskRegex(string masks, RegexOptions options)
         {
-            var parts = masks.Split(';', '|').Select(m => Regex.Escape(m.Trim()).Replace(@"\*", ".*").Replace(@"\?", "."));
+            var parts = masks.Split(';', '|').Select(m => Regex.Escape(m.Trim()).Replace(@"\*", ".*").Replace(@"\?", "."))
+                .Select(m => m.EndsWith(@"\..*") ? m.Substring(0, m.Length - 4) + @"(\..*)?" : m);
             return new Regex("^(" + string.Join("|", parts) + ")$", options);
         }
     }
