@@ -203,6 +203,31 @@ namespace Tests
         }
 
         [Fact]
+        public void DetachedVerifyRefusesSignedMessage()
+        {
+            string source = Steps.WithFiles("a.txt", "other.txt");
+            string signed = Steps.NewFolder();
+            Steps.Run(Sign(source + "/a.txt", signed + "/a.pgp", SignType.Attached));
+
+            var verify = Verify(source + "/other.txt", SignType.Detached);
+            verify.RSignatureFile = Path.Combine(signed, "a.pgp");
+            verify.AutoVerify = true;
+            Assert.Contains("not a detached signature", Assert.Throws<ActivityException>(() => Steps.Run(verify)).Message);
+        }
+
+        [Fact]
+        public void FailedEncryptionIntoItsSourceKeepsTheSource()
+        {
+            string source = Steps.WithFiles("a.txt");
+            var encrypt = Encrypt(source + "/*.txt", source + "/*.*");
+            encrypt.AppendExtension = null;
+            encrypt.OverwriteIfExist = true;
+            encrypt.RecipientsCollection.Add(new Recipient { KeyId = "alice@example.com" });
+            Assert.Throws<ActivityException>(() => Steps.Run(encrypt));
+            Assert.Equal("content of a.txt", Read(source, "a.txt"));
+        }
+
+        [Fact]
         public void SignsTarAndExtractsItOnVerify()
         {
             string source = Steps.WithFiles("a.txt", "sub/b.txt");

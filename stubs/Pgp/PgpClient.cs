@@ -1,5 +1,6 @@
-// The PGP toolkit that these calls reach on Windows cannot be had here: this class keeps the
-// toolkit's calls and does their work through the plug-in's own OpenPgpClient.
+// Stand-in for the PGP toolkit that these calls reach on Windows, which cannot be had here: this
+// class keeps the toolkit's calls and does their work through the plug-in's own OpenPgpClient, so
+// it is compiled into the plug-in's assembly.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -40,8 +41,11 @@ namespace BelveNex.Plugins.Cryptography.Client
             EncryptConstruct construct = Encryption(source, destination, armor, compress);
             construct.PublicKeyRing = publicRing;
             construct.SecretKeyRing = secretRing;
-            construct.Recipients = recipients.Split(',').Select(r => new LegacyKey { KeyId = r }).ToList();
-            return Call(() => new OpenPgpClient().Encrypt(construct));
+            return Call(() =>
+            {
+                construct.Recipients = recipients.Split(',').Select(r => new LegacyKey { KeyId = r }).ToList();
+                new OpenPgpClient().Encrypt(construct);
+            });
         }
 
         /// <summary>Encrypts with the passphrase and the cipher of that OpenPGP number; a failure raises.</summary>

@@ -18,7 +18,8 @@ namespace BelveNex.Plugins.Cryptography.Client
 {
     /// <summary>
     /// Standard OpenPGP on files: one writer serves Encrypt, attached Sign and EncryptAndSign, one
-    /// reader Decrypt, attached Verify and DecryptAndSign. A failure leaves no destination file.
+    /// reader Decrypt, attached Verify and DecryptAndSign. A failure leaves no destination file that
+    /// the call made.
     /// </summary>
     public class OpenPgpClient
     {
@@ -146,7 +147,12 @@ namespace BelveNex.Plugins.Cryptography.Client
         private static void Write(WriteConstruct construct, PgpEncryptedDataGenerator encryption, List<PgpSignatureGenerator> signatures, bool text, char format, bool detached)
         {
             Action<byte[], int> update = (buffer, count) => signatures.ForEach(s => s.Update(buffer, 0, count));
-            string input = construct.TARArchive || text ? Path.GetTempFileName() : construct.Source;
+            string input = construct.Source;
+            if (construct.TARArchive || text)
+            {
+                input = Path.GetTempFileName();
+            }
+            bool created = false;
             try
             {
                 if (construct.TARArchive)
@@ -158,17 +164,27 @@ namespace BelveNex.Plugins.Cryptography.Client
                     using (var source = File.OpenRead(construct.Source))
                     using (var copy = new BufferedStream(File.Create(input)))
                     {
-                        for (int b = source.ReadByte(), previous = -1; b >= 0; previous = b, b = source.ReadByte())
+                        int previous = -1;
+                        int b = source.ReadByte();
+                        while (b >= 0)
                         {
                             if (b == '\n' && previous != '\r')
+                            {
                                 copy.WriteByte((byte)'\r');
+                            }
                             copy.WriteByte((byte)b);
+                            previous = b;
+                            b = source.ReadByte();
                         }
                     }
                 }
-                using (Stream file = File.Create(construct.Destination))
+                // The input first; the destination opened, then emptied: File.Create empties a file
+                // in use (the source) before it fails on Mono.
                 using (var source = File.OpenRead(input))
+                using (Stream file = new FileStream(construct.Destination, FileMode.OpenOrCreate, FileAccess.Write))
                 {
+                    created = true;
+                    file.SetLength(0);
                     var output = construct.Armor ? new ArmoredOutputStream(file, false) : file;
                     var encrypted = encryption == null || detached ? null : encryption.Open(output, new byte[BufferSize]);
                     var target = encrypted ?? output;
@@ -193,14 +209,22 @@ namespace BelveNex.Plugins.Cryptography.Client
                             Copy(source, content, update);
                     }
                     for (int i = signatures.Count - 1; i >= 0; i--)
-                        signatures[i].Generate().Encode(packets, construct.UseOldPackets);
-                    foreach (Stream stream in new[] { compressed, encrypted, output })
-                        stream?.Dispose();
+                        signatures[i].Generate().Encode(packets);
+                    if (compressed != null)
+                    {
+                        compressed.Close();
+                    }
+                    if (encrypted != null)
+                    {
+                        encrypted.Close();
+                    }
+                    output.Close();
                 }
             }
             catch
             {
-                File.Delete(construct.Destination);
+                if (created)
+                    File.Delete(construct.Destination);
                 throw;
             }
             finally
@@ -237,12 +261,25 @@ namespace BelveNex.Plugins.Cryptography.Client
         private static void Read(OpenPgpConstruct construct, List<LegacyKey> recipients, string passphrase, bool extractTar, SignatureCheck check)
         {
             bool toFile = !string.IsNullOrEmpty(construct.Destination);
-            string output = !toFile ? null : extractTar ? Path.GetTempFileName() : construct.Destination;
+            string output = null;
+            if (toFile && extractTar)
+            {
+                output = Path.GetTempFileName();
+            }
+            else if (toFile)
+            {
+                output = construct.Destination;
+            }
+            bool created = false;
             try
             {
                 using (var file = File.OpenRead(construct.Source))
-                using (Stream content = toFile ? File.Create(output) : Stream.Null)
+                using (Stream content = toFile ? new FileStream(output, FileMode.OpenOrCreate, FileAccess.Write) : Stream.Null)
+                {
+                    created = toFile;
+                    content.SetLength(0);
                     ReadMessage(PgpUtilities.GetDecoderStream(file), content, construct.SecretKeyRing, recipients, passphrase, check, null);
+                }
                 if (toFile && extractTar && IsTar(output))
                     ExtractTar(output, Path.GetDirectoryName(Path.GetFullPath(construct.Destination)));
                 else if (toFile && extractTar)
@@ -250,7 +287,7 @@ namespace BelveNex.Plugins.Cryptography.Client
             }
             catch (Exception e)
             {
-                if (toFile && !extractTar)
+                if (created && !extractTar)
                     File.Delete(output);
                 for (Exception cause = e; cause != null; cause = cause.InnerException)
                 {
@@ -281,7 +318,8 @@ namespace BelveNex.Plugins.Cryptography.Client
             var hashes = new List<Action<byte[], int, int>>();
             Action<byte[], int> hash = (buffer, count) => hashes.ForEach(h => h(buffer, 0, count));
             bool hasContent = false;
-            for (PgpObject item = factory.NextPgpObject(); item != null; item = factory.NextPgpObject())
+            PgpObject item = factory.NextPgpObject();
+            while (item != null)
             {
                 var onePassList = check == null ? null : item as PgpOnePassSignatureList;
                 var signatures = check == null ? null : item as PgpSignatureList;
@@ -297,6 +335,8 @@ namespace BelveNex.Plugins.Cryptography.Client
                 }
                 else if (item is PgpLiteralData)
                 {
+                    if (detachedData != null)
+                        throw new PgpException("The signature file is not a detached signature: it holds signed data.");
                     Copy(((PgpLiteralData)item).GetInputStream(), content, hash);
                     hasContent = true;
                 }
@@ -316,7 +356,18 @@ namespace BelveNex.Plugins.Cryptography.Client
                     if (hasContent)
                     {
                         var signer = onePass.FirstOrDefault(s => s.KeyId == signature.KeyId);
-                        check.Add(signature.KeyId, signer == null ? KeyNotFound : signer.Verify(signature) ? Valid : Invalid);
+                        if (signer == null)
+                        {
+                            check.Add(signature.KeyId, KeyNotFound);
+                        }
+                        else if (signer.Verify(signature))
+                        {
+                            check.Add(signature.KeyId, Valid);
+                        }
+                        else
+                        {
+                            check.Add(signature.KeyId, Invalid);
+                        }
                     }
                     else
                     {
@@ -329,6 +380,7 @@ namespace BelveNex.Plugins.Cryptography.Client
                         }
                     }
                 }
+                item = factory.NextPgpObject();
             }
             if (detachedData != null)
             {
@@ -336,7 +388,21 @@ namespace BelveNex.Plugins.Cryptography.Client
                     Copy(data, Stream.Null, hash);
                 hasContent = true;
             }
-            leading.ForEach(s => check.Add(s.KeyId, check.Find(s.KeyId) == null ? KeyNotFound : s.Verify() ? Valid : Invalid));
+            foreach (PgpSignature signature in leading)
+            {
+                if (check.Find(signature.KeyId) == null)
+                {
+                    check.Add(signature.KeyId, KeyNotFound);
+                }
+                else if (signature.Verify())
+                {
+                    check.Add(signature.KeyId, Valid);
+                }
+                else
+                {
+                    check.Add(signature.KeyId, Invalid);
+                }
+            }
             for (int i = bodies.Count - 1; i >= 0; i--)
                 Copy(bodies[i], Stream.Null, (buffer, count) => { });
             if (!hasContent)
@@ -369,7 +435,14 @@ namespace BelveNex.Plugins.Cryptography.Client
                 catch (PgpException e)
                 {
                     // A blank passphrase that fails tells less than a missing key does.
-                    failure = secret != null ? e : string.IsNullOrEmpty(passphrase) ? failure : new PgpException("The passphrase does not decrypt the file.", e);
+                    if (secret != null)
+                    {
+                        failure = e;
+                    }
+                    else if (!string.IsNullOrEmpty(passphrase))
+                    {
+                        failure = new PgpException("The passphrase does not decrypt the file.", e);
+                    }
                 }
             }
             opened = null;
@@ -390,7 +463,8 @@ namespace BelveNex.Plugins.Cryptography.Client
         {
             using (var tar = new TarInputStream(File.OpenRead(tarFile), Encoding.UTF8))
             {
-                for (TarEntry entry = tar.GetNextEntry(); entry != null; entry = tar.GetNextEntry())
+                TarEntry entry = tar.GetNextEntry();
+                while (entry != null)
                 {
                     string path = Path.Combine(folder, entry.Name);
                     Directory.CreateDirectory(entry.IsDirectory ? path : Path.GetDirectoryName(path));
@@ -399,6 +473,7 @@ namespace BelveNex.Plugins.Cryptography.Client
                         using (var file = File.Create(path))
                             tar.CopyEntryContents(file);
                     }
+                    entry = tar.GetNextEntry();
                 }
             }
         }
@@ -452,10 +527,12 @@ namespace BelveNex.Plugins.Cryptography.Client
         private static void Copy(Stream from, Stream to, Action<byte[], int> seen)
         {
             byte[] buffer = new byte[BufferSize];
-            for (int count = from.Read(buffer, 0, buffer.Length); count > 0; count = from.Read(buffer, 0, buffer.Length))
+            int count = from.Read(buffer, 0, buffer.Length);
+            while (count > 0)
             {
                 seen(buffer, count);
                 to.Write(buffer, 0, count);
+                count = from.Read(buffer, 0, buffer.Length);
             }
         }
 
@@ -501,7 +578,18 @@ namespace BelveNex.Plugins.Cryptography.Client
                 result.Source = construct.Source;
                 result.Destination = construct.Destination;
                 result.Signature = string.Join(Environment.NewLine, signatures);
-                result.Validity = validities.Contains(Invalid) ? Invalid : validities.Count > 0 && validities.All(v => v == Valid) ? Valid : KeyNotFound;
+                if (validities.Contains(Invalid))
+                {
+                    result.Validity = Invalid;
+                }
+                else if (validities.Count > 0 && validities.All(v => v == Valid))
+                {
+                    result.Validity = Valid;
+                }
+                else
+                {
+                    result.Validity = KeyNotFound;
+                }
                 return result;
             }
         }

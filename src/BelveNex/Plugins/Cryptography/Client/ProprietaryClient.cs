@@ -102,7 +102,8 @@ namespace BelveNex.Plugins.Cryptography.Client
 
         /// <summary>
         /// Encrypting writes the header, then the data. Decrypting reads the header into the array
-        /// given and has cipher check it. The destination is made only then, and deleted on failure.
+        /// given and has cipher check it. The destination is made only then, and deleted on failure if
+        /// this call made it.
         /// </summary>
         private static void Process(string source, string destination, byte[] header, Func<byte[], SymmetricAlgorithm> cipher, bool decrypt = false)
         {
@@ -113,11 +114,15 @@ namespace BelveNex.Plugins.Cryptography.Client
                 using (SymmetricAlgorithm algorithm = cipher(header))
                 using (ICryptoTransform transform = decrypt ? algorithm.CreateDecryptor() : algorithm.CreateEncryptor())
                 {
+                    bool created = false;
                     try
                     {
-                        using (FileStream output = File.Create(destination))
+                        // Opened, then emptied: File.Create empties a file in use (the source) before it fails on Mono.
+                        using (FileStream output = new FileStream(destination, FileMode.OpenOrCreate, FileAccess.Write))
                         using (var crypto = new CryptoStream(output, transform, CryptoStreamMode.Write))
                         {
+                            created = true;
+                            output.SetLength(0);
                             if (!decrypt)
                                 output.Write(header, 0, header.Length);
                             input.CopyTo(crypto);
@@ -126,7 +131,8 @@ namespace BelveNex.Plugins.Cryptography.Client
                     }
                     catch
                     {
-                        File.Delete(destination);
+                        if (created)
+                            File.Delete(destination);
                         throw;
                     }
                 }
