@@ -133,13 +133,13 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 				}
 
 				// Read-only and hidden are cleared on the existing destination so the decryption
-				// can write over it; they are not set back afterwards.
-				if (fileOptionsClass.OverwriteReadOnly)
+				// can write over it, unless a rule above kept it; they are not set back afterwards.
+				if (fileConstruct.Result && fileOptionsClass.OverwriteReadOnly)
 				{
 					ToggleFileAttribute(fileConstruct.Destination, FileAttributes.ReadOnly);
 				}
 
-				if (fileOptionsClass.OverwriteHidden)
+				if (fileConstruct.Result && fileOptionsClass.OverwriteHidden)
 				{
 					ToggleFileAttribute(fileConstruct.Destination, FileAttributes.Hidden);
 				}

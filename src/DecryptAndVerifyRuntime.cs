@@ -165,11 +165,15 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 						tempCryptographyFile = Path.ChangeExtension(tempCryptographyFile, null);
 					}
 
-					fileConstruct.Destination = GenerateOutputFileName(
-					cryptographyInputFiles, tempCryptographyFile, cryptographyOutputFiles, decryptDecryptAndVerifyBinder.PreserveFolderStructure);
+					// Without a destination the file is only decrypted and checked, and no file
+					// option applies.
+					if (!string.IsNullOrEmpty(cryptographyOutputFiles))
+						fileConstruct.Destination = GenerateOutputFileName(
+						cryptographyInputFiles, tempCryptographyFile, cryptographyOutputFiles, decryptDecryptAndVerifyBinder.PreserveFolderStructure);
 
 					Log(R.ActivityRunningCryptographyDecryptAndVerify, fileConstruct.Source, fileConstruct.Destination);
-					CheckFileOptions(decryptDecryptAndVerifyBinder, fileConstruct);
+					if (!string.IsNullOrEmpty(cryptographyOutputFiles))
+						CheckFileOptions(decryptDecryptAndVerifyBinder, fileConstruct);
 
 					VerifyDataset verifyDataset = new VerifyDataset();
 					if (fileConstruct.Result)

@@ -199,11 +199,13 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                             }
                             catch (Exception e)
                             {
-                                // A truncated input is matched by its message text. It goes
-                                // through Muffle as InvalidData, and every other error is rethrown
-                                // and ends the whole run.
+                                // A truncated input is matched by its message text. It is recorded
+                                // as failed and goes through Muffle as InvalidData, and every other
+                                // error is rethrown and ends the whole run.
                                 if (!string.IsNullOrWhiteSpace(e.Message) && e.Message.ToLower().Contains("unexpected end of data"))
                                 {
+                                    fileClearConstruct.Result = false;
+                                    fileClearConstruct.Error = R.ErrorInvalidData;
                                     Muffle(() =>
                                     {
                                         throw new ActivityException(CryptographyErrors.InvalidData, R.ErrorInvalidData);

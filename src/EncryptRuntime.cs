@@ -315,10 +315,9 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 								{
 									//default format
 									Int32 iResult = PgpClient.encryptP(result.Source, result.Destination, sRecipients, sPublicRing, sSecretRing, iPGPArmor, iPGPCompress);
-									// The return code of encryptP is not inspected; a missing
-									// output file is the failure signal and is reported as a key
-									// lookup failure.
-									if (!File.Exists(result.Destination))
+									// A zero return code or a missing output file is the failure
+									// signal and is reported as a key lookup failure.
+									if (iResult == 0 || !File.Exists(result.Destination))
 									{
 										result.Result = false;
 										result.Error = R.ErrorKeyNotFoundOnly;

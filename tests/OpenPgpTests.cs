@@ -94,8 +94,11 @@ namespace Tests
             string damaged = Steps.NewFolder();
             byte[] whole = File.ReadAllBytes(Path.Combine(encrypted, "a.txt.pgp"));
             File.WriteAllBytes(Path.Combine(truncated, "a.txt.pgp"), whole.Take(whole.Length / 2).ToArray());
-            host = Steps.Run(Decrypt(truncated + "/*.pgp", damaged + "/*.*"));
+            var decryptTruncated = Decrypt(truncated + "/*.pgp", damaged + "/*.*");
+            decryptTruncated.ResultDataset = "decrypted";
+            host = Steps.Run(decryptTruncated);
             Assert.Contains("Error: " + R.ErrorInvalidData, host.LogLines);
+            Assert.Equal(new object[] { false, R.ErrorInvalidData }, host.Datasets["decrypted"].Rows.Single().Skip(3));
             Assert.False(File.Exists(Path.Combine(damaged, "a.txt")));
         }
 
@@ -271,6 +274,9 @@ namespace Tests
             Assert.All(rows, r => Assert.Equal("Valid", r[4]));
             Assert.All(rows, r => Assert.Equal(true, r[5]));
             Assert.Equal("content of b.txt", Read(decrypted, "b.txt"));
+            // Without a destination the messages are only checked.
+            rows = Steps.Run(DecryptAndVerify(encrypted + "/*.pgp", null)).Datasets["checked"].Rows;
+            Assert.All(rows, r => Assert.Equal(new object[] { "Valid", true }, r.Skip(4).Take(2)));
 
             string plain = Steps.NewFolder();
             Steps.Run(new DecryptBinder { RSource = encrypted + "/*.pgp", RDestination = plain + "/*.*", RemoveExtension = ".pgp", EncryptionType = LegacyEncryptType.Classic, Passphrase = "shared" });

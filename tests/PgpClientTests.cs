@@ -65,6 +65,11 @@ namespace Tests
             var encrypt = new EncryptBinder { EncryptionType = LegacyEncryptType.MicrosoftPGP, RSource = Steps.WithFiles("a.txt") + "/*.txt", RDestination = output + "/*.*", Email = "nobody@example.com", RPublicKeyRing = keys.PublicRing, RSecretKeyRing = keys.SecretRing };
             Assert.Equal(CryptographyErrors.KeyNotFoundOnly, Assert.Throws<ActivityException>(() => Steps.Run(encrypt)).Code);
             Assert.Empty(Directory.GetFiles(output));
+
+            // An older output that may be overwritten does not pass for this run's.
+            File.WriteAllText(Path.Combine(output, "a.txt"), "older");
+            encrypt.OverwriteIfExist = true;
+            Assert.Equal(CryptographyErrors.KeyNotFoundOnly, Assert.Throws<ActivityException>(() => Steps.Run(encrypt)).Code);
         }
     }
 }
