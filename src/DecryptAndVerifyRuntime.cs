@@ -26,12 +26,12 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 	{
 		protected override void ExecuteStep(ExecuteArgs args)
 		{
-			DecryptAndVerifyBinder decryptDecryptAndVerifyBinder = args.Binder as DecryptAndVerifyBinder;
+			DecryptAndVerifyBinder decryptAndVerifyBinder = args.Binder as DecryptAndVerifyBinder;
 
 			try
 			{
 				DecryptAndVerifyConstruct decryptAndVerifyConstruct = new DecryptAndVerifyConstruct();
-				string cryptographyInputFiles = decryptDecryptAndVerifyBinder.RSource;
+				string cryptographyInputFiles = decryptAndVerifyBinder.RSource;
 				string[] cryptographyInputFilesList = cryptographyInputFiles.Split('|');
 				// Only the first '|' separated entry is checked for a folder; a bare name is
 				// instead prefixed with the current directory.
@@ -50,7 +50,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 					cryptographyInputFiles = string.Format("{0}\\{1}", Environment.CurrentDirectory, cryptographyInputFiles);
 				}
 
-				string cryptographyOutputFiles = decryptDecryptAndVerifyBinder.RDestination;
+				string cryptographyOutputFiles = decryptAndVerifyBinder.RDestination;
 				if(!string.IsNullOrEmpty(cryptographyOutputFiles))
 				{
 					// A destination with no folder part resolves against the current directory;
@@ -69,27 +69,27 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 					}
 				}
 
-				decryptAndVerifyConstruct.PublicKeyRing = decryptDecryptAndVerifyBinder.RPublicKeyRing;
+				decryptAndVerifyConstruct.PublicKeyRing = decryptAndVerifyBinder.RPublicKeyRing;
 				if (!File.Exists(decryptAndVerifyConstruct.PublicKeyRing))
 				{
 					throw new ActivityException(CryptographyErrors.ErrorPublicKeyRingFileNotExist, R.ErrorPublicKeyRingFileNotExist, new object[] { decryptAndVerifyConstruct.PublicKeyRing });
 				}
-				decryptAndVerifyConstruct.SecretKeyRing = decryptDecryptAndVerifyBinder.RSecretKeyRing;
+				decryptAndVerifyConstruct.SecretKeyRing = decryptAndVerifyBinder.RSecretKeyRing;
 				if (!File.Exists(decryptAndVerifyConstruct.SecretKeyRing))
 				{
 					throw new ActivityException(CryptographyErrors.ErrorSecretKeyRingFileNotExist, R.ErrorSecretKeyRingFileNotExist, new object[] { decryptAndVerifyConstruct.SecretKeyRing });
 				}
 
 				string passPhrase = string.Empty;
-				if (!string.IsNullOrWhiteSpace(decryptDecryptAndVerifyBinder.Passphrase))
-					passPhrase = decryptDecryptAndVerifyBinder.Passphrase;
+				if (!string.IsNullOrWhiteSpace(decryptAndVerifyBinder.Passphrase))
+					passPhrase = decryptAndVerifyBinder.Passphrase;
 				else
 					passPhrase = string.Empty;
 				// Recipients and signers with blank key ids are skipped; key ids are evaluated as
 				// expressions and stored passwords are decrypted before use.
 				decryptAndVerifyConstruct.Recipients = new List<LegacyKey>();
-				StringBuilder recipentsList = new StringBuilder();
-				foreach (Recipient recipient in decryptDecryptAndVerifyBinder.RecipientsCollection)
+				StringBuilder recipientsList = new StringBuilder();
+				foreach (Recipient recipient in decryptAndVerifyBinder.RecipientsCollection)
 				{
 					if (!string.IsNullOrWhiteSpace(recipient.KeyId))
 					{
@@ -103,12 +103,12 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 						decryptAndVerifyConstruct.Recipients.Add(legacyKey);
 						// The joined recipient key ids are written into every result row, whether
 						// or not a given file used them.
-						recipentsList.AppendLine(evaluatedData);
+						recipientsList.AppendLine(evaluatedData);
 					}
 				}
 
 				decryptAndVerifyConstruct.Signers = new List<LegacyKey>();
-				foreach (Signer signer in decryptDecryptAndVerifyBinder.SignersCollection)
+				foreach (Signer signer in decryptAndVerifyBinder.SignersCollection)
 				{
 					if (!string.IsNullOrWhiteSpace(signer.KeyId))
 					{
@@ -120,15 +120,15 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 				}
 
 				decryptAndVerifyConstruct.Passphrase = passPhrase;
-				decryptAndVerifyConstruct.AutoVerify = decryptDecryptAndVerifyBinder.AutoVerify;
-				decryptAndVerifyConstruct.UseNewFeatures = decryptDecryptAndVerifyBinder.UseNewFeatures;
-				decryptAndVerifyConstruct.UseOldPackets = decryptDecryptAndVerifyBinder.UseOldPackets;
-				decryptAndVerifyConstruct.ExtractTar = decryptDecryptAndVerifyBinder.ExtractTARArchive;
-				string removeExtension = decryptDecryptAndVerifyBinder.RemoveExtension;
-				string resultDataset = decryptDecryptAndVerifyBinder.ResultDataset;
+				decryptAndVerifyConstruct.AutoVerify = decryptAndVerifyBinder.AutoVerify;
+				decryptAndVerifyConstruct.UseNewFeatures = decryptAndVerifyBinder.UseNewFeatures;
+				decryptAndVerifyConstruct.UseOldPackets = decryptAndVerifyBinder.UseOldPackets;
+				decryptAndVerifyConstruct.ExtractTar = decryptAndVerifyBinder.ExtractTARArchive;
+				string removeExtension = decryptAndVerifyBinder.RemoveExtension;
+				string resultDataset = decryptAndVerifyBinder.ResultDataset;
 
 				Progress = 30;
-				List<string> filesList = GetFileList(cryptographyInputFiles, decryptDecryptAndVerifyBinder);
+				List<string> filesList = GetFileList(cryptographyInputFiles, decryptAndVerifyBinder);
 				int totalCryptographyFiles = filesList.Count;
 				Log(R.ActivityRunningCryptographyDecryptAndVerifyTotal, totalCryptographyFiles);
 				Progress = 40;
@@ -155,7 +155,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 					FileConstruct fileConstruct = new FileConstruct();
 					fileConstruct.Result = true;
 					fileConstruct.Source = strFileName;
-					fileConstruct.Recipient = recipentsList.ToString();
+					fileConstruct.Recipient = recipientsList.ToString();
 					string tempCryptographyFile = fileConstruct.Source;
 
 					if (!string.IsNullOrEmpty(removeExtension))
@@ -169,11 +169,11 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 					// option applies.
 					if (!string.IsNullOrEmpty(cryptographyOutputFiles))
 						fileConstruct.Destination = GenerateOutputFileName(
-						cryptographyInputFiles, tempCryptographyFile, cryptographyOutputFiles, decryptDecryptAndVerifyBinder.PreserveFolderStructure);
+						cryptographyInputFiles, tempCryptographyFile, cryptographyOutputFiles, decryptAndVerifyBinder.PreserveFolderStructure);
 
 					Log(R.ActivityRunningCryptographyDecryptAndVerify, fileConstruct.Source, fileConstruct.Destination);
 					if (!string.IsNullOrEmpty(cryptographyOutputFiles))
-						CheckFileOptions(decryptDecryptAndVerifyBinder, fileConstruct);
+						CheckFileOptions(decryptAndVerifyBinder, fileConstruct);
 
 					VerifyDataset verifyDataset = new VerifyDataset();
 					if (fileConstruct.Result)
@@ -182,7 +182,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 						decryptAndVerifyConstruct.Destination = fileConstruct.Destination;
 						try
 						{
-							verifyDataset = decryptAndVerifyClient.DecryptAndSign(decryptAndVerifyConstruct);
+							verifyDataset = decryptAndVerifyClient.DecryptAndVerify(decryptAndVerifyConstruct);
 						}
 						catch (Exception ex)
 						{
@@ -209,7 +209,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 						{
 							if (File.Exists(fileConstruct.Destination))
 							{
-								if (decryptDecryptAndVerifyBinder.ResetArchiveFlag)
+								if (decryptAndVerifyBinder.ResetArchiveFlag)
 								{
 									ToggleFileAttribute(fileConstruct.Destination, FileAttributes.Archive);
 								}

@@ -18,7 +18,7 @@ namespace BelveNex.Plugins.Cryptography.Client
 {
     /// <summary>
     /// Standard OpenPGP on files: one writer serves Encrypt, attached Sign and EncryptAndSign, one
-    /// reader Decrypt, attached Verify and DecryptAndSign. A failure leaves no destination file that
+    /// reader Decrypt, attached Verify and DecryptAndVerify. A failure leaves no destination file that
     /// the call made.
     /// </summary>
     public class OpenPgpClient
@@ -80,7 +80,7 @@ namespace BelveNex.Plugins.Cryptography.Client
         }
 
         /// <summary>Decrypts as Decrypt does and checks the inner signature as Verify does.</summary>
-        public VerifyDataset DecryptAndSign(DecryptAndVerifyConstruct construct)
+        public VerifyDataset DecryptAndVerify(DecryptAndVerifyConstruct construct)
         {
             var check = new SignatureCheck(construct.PublicKeyRing, construct.Signers, construct.AutoVerify);
             Read(construct, construct.Recipients, construct.Passphrase, construct.ExtractTar, check);
