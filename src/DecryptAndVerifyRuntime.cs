@@ -72,19 +72,17 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 				decryptAndVerifyConstruct.PublicKeyRing = decryptAndVerifyBinder.RPublicKeyRing;
 				if (!File.Exists(decryptAndVerifyConstruct.PublicKeyRing))
 				{
-					throw new ActivityException(CryptographyErrors.ErrorPublicKeyRingFileNotExist, R.ErrorPublicKeyRingFileNotExist, new object[] { decryptAndVerifyConstruct.PublicKeyRing });
+					throw new ActivityException(CryptographyErrors.ErrorPublicKeyRingFileNotExist, R.ErrorPublicKeyRingFileNotExist, decryptAndVerifyConstruct.PublicKeyRing);
 				}
 				decryptAndVerifyConstruct.SecretKeyRing = decryptAndVerifyBinder.RSecretKeyRing;
 				if (!File.Exists(decryptAndVerifyConstruct.SecretKeyRing))
 				{
-					throw new ActivityException(CryptographyErrors.ErrorSecretKeyRingFileNotExist, R.ErrorSecretKeyRingFileNotExist, new object[] { decryptAndVerifyConstruct.SecretKeyRing });
+					throw new ActivityException(CryptographyErrors.ErrorSecretKeyRingFileNotExist, R.ErrorSecretKeyRingFileNotExist, decryptAndVerifyConstruct.SecretKeyRing);
 				}
 
 				string passPhrase = string.Empty;
 				if (!string.IsNullOrWhiteSpace(decryptAndVerifyBinder.Passphrase))
 					passPhrase = decryptAndVerifyBinder.Passphrase;
-				else
-					passPhrase = string.Empty;
 				// Recipients and signers with blank key ids are skipped; key ids are evaluated as
 				// expressions and stored passwords are decrypted before use.
 				decryptAndVerifyConstruct.Recipients = new List<LegacyKey>();
@@ -136,8 +134,6 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 				DataSet resultDataSet = null;
 				if (!string.IsNullOrEmpty(resultDataset))
 					resultDataSet = new DataSet(new string[] { "Source", "Destination", "Recipient", "Signature", "Validity", "Result", "Error" });
-				else
-					resultDataSet = null;
 				OpenPgpClient decryptAndVerifyClient = new OpenPgpClient();
 				foreach (string strFileName in filesList)
 				{
@@ -251,7 +247,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 			}
 			catch (Exception ex)
 			{
-				throw new ActivityException(CryptographyErrors.ErrorFailed, R.ErrorCryptographyFailed_f, new object[] { ex.Message });
+				throw new ActivityException(CryptographyErrors.ErrorFailed, R.ErrorCryptographyFailed_f, ex.Message);
 			}
 		}	
 	}

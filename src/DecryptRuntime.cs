@@ -107,9 +107,9 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                 Log(R.ActivityRunningCryptographyDecryptTotal, nFileCount);
                 Progress = 40;
 
-                BelveNex.Plugins.Types.DataSet dataRows;
+                DataSet dataRows;
                 if (!string.IsNullOrEmpty(resultDataset))
-                    dataRows = new BelveNex.Plugins.Types.DataSet(new[]
+                    dataRows = new DataSet(new[]
 					{ 
 						"Source",
 						"Destination",
@@ -154,9 +154,8 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                     decryptConstruct.ExtractTar = binder.ExtractTARArchive;
 
                     OpenPgpClient client = new OpenPgpClient();
-                    foreach (string sourceFile in fileList)
+                    foreach (string file in fileList)
                     {
-                        string file = sourceFile;
                         if (IsTaskAborting)
                             break;
 
@@ -249,9 +248,8 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                     try
                     {
                         string recipient = binder.Email;
-                        foreach (string sourceFile in fileList)
+                        foreach (string file in fileList)
                         {
-                            string file = sourceFile;
                             if (IsTaskAborting)
                                 break;
 
@@ -339,7 +337,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                 else
                 {
                     string containerName = binder.KeyContainerName;
-                    BelveNex.Plugins.Cryptography.Actions.Algo symmetricAlgorithm = binder.SymmetricAlgorithm;
+                    Algo symmetricAlgorithm = binder.SymmetricAlgorithm;
                     KeyContainerLevel keyContainerLevel = binder.KeyContainerLevel;
                     string privateKeyFile = binder.PrivateKeyFile;
 
@@ -358,9 +356,8 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 						}
 					}
 
-                    foreach (string sourceFile in fileList)
+                    foreach (string file in fileList)
                     {
-                        string file = sourceFile;
                         if (IsTaskAborting)
                             break;
 

@@ -39,7 +39,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                 // A source may list several patterns joined by '|'; only the first entry's folder
                 // is checked for existence.
                 var splitted = source.Split('|');
-                string sourcePath = System.IO.Path.GetDirectoryName(splitted[0]);
+                string sourcePath = Path.GetDirectoryName(splitted[0]);
                 if (!string.IsNullOrEmpty(sourcePath))
                 {
                     if (!Directory.Exists(sourcePath))
@@ -49,7 +49,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                     source = string.Format("{0}\\{1}", Environment.CurrentDirectory, source);
 
                 var destination = binder.RDestination;
-                var destinationPath = System.IO.Path.GetDirectoryName(destination);
+                var destinationPath = Path.GetDirectoryName(destination);
                 if (string.IsNullOrEmpty(destinationPath))
                     destination = string.Format("{0}\\{1}", Environment.CurrentDirectory, destination);
                 else
@@ -57,7 +57,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                     // A missing destination folder is created rather than reported, unlike a
                     // missing source folder.
                     if (!Directory.Exists(destinationPath))
-                        System.IO.Directory.CreateDirectory(destinationPath);
+                        Directory.CreateDirectory(destinationPath);
                 }
 
                 // Prepare actual signing parameters, fail early
@@ -168,7 +168,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                             // recipients, not a single key per file.
                             fileConstruct.Signer = signers.ToString();
                             fileConstruct.Recipient = recipients.ToString();
-                            fileConstruct.Destination = GenerateOutputFileName(source, fileConstruct.Source, destination, ((FileOptionsFilterBinder)binder).PreserveFolderStructure);
+                            fileConstruct.Destination = GenerateOutputFileName(source, fileConstruct.Source, destination, binder.PreserveFolderStructure);
                             if (!string.IsNullOrEmpty(appendExtension))
                             {
                                 fileConstruct.Destination += appendExtension;
@@ -189,7 +189,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                                 // exists after encryption.
                                 if (File.Exists(fileConstruct.Destination))
                                 {
-                                    if (((FileOptionsFilterBinder)binder).ResetArchiveFlag)
+                                    if (binder.ResetArchiveFlag)
                                     {
                                         ToggleFileAttribute(fileConstruct.Destination, FileAttributes.Archive);                                        
                                     }
@@ -230,7 +230,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                         // Reset archive flag
                         if (File.Exists(fileConstruct.Destination))
                         {
-                            if (((FileOptionsFilterBinder)binder).ResetArchiveFlag)
+                            if (binder.ResetArchiveFlag)
                             {
                                 ToggleFileAttribute(fileConstruct.Destination, FileAttributes.Archive);
                             }

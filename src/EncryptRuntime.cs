@@ -252,10 +252,9 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 				{
 					#region Microsoft PGP
 					// Microsoft PGP
-					Int32 iSDKVer = PgpClient.initPGPSDK();
 					// A zero version from SDK initialization means the toolkit is unavailable, and
 					// no file is processed.
-					if (iSDKVer == 0)
+					if (PgpClient.initPGPSDK() == 0)
 					{
 						throw new ActivityException(CryptographyErrors.PGPNotInstalled, R.ErrorPGPNotInstalled);
 					}
@@ -264,8 +263,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 					try
 					{
 						String sRecipients = evaluatedBinder.Email;
-						PgpAlgo ePgpSymmetricAlgorithm = evaluatedBinder.PgpSymmetricAlgorithm;
-						int iPgpSymmetricAlgorithm = (int)ePgpSymmetricAlgorithm;
+						int iPgpSymmetricAlgorithm = (int)evaluatedBinder.PgpSymmetricAlgorithm;
 						// The toolkit takes armor and compression as integer flags, 1 for on and 0
 						// for off.
 						int iPGPArmor = -1;

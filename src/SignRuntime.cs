@@ -114,9 +114,9 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                 Log(R.ActivityRunningCryptographySignTotal, nFileCount);
                 Progress = 40;
 
-                BelveNex.Plugins.Types.DataSet dataRows;
+                DataSet dataRows;
                 if (!string.IsNullOrEmpty(resultDataset))
-                    dataRows = new BelveNex.Plugins.Types.DataSet(new[]
+                    dataRows = new DataSet(new[]
 					{ 
 						"Source",
 						"Destination",
