@@ -159,7 +159,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 			string strFileName = string.Empty;
 			try
 			{
-				string strOutputFileName = Path.GetDirectoryName(OutputFile);
+				string strOutputFolder = Path.GetDirectoryName(OutputFile);
 				string strFileSearchPattern = Path.GetFileName(OutputFile);
 				string strFileNameOnly = Path.GetFileNameWithoutExtension(OutputFile);
 				string strFileExtension = Path.GetExtension(OutputFile);
@@ -178,17 +178,17 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 					// subfolder. Example: root "C:\in", file "C:\in\a\b\x.pgp" gives "\a\b", so
 					// output "D:\out" becomes "D:\out\a\b".
 					strIntermediatePath = strIntermediatePath.Replace(strReplacePath, string.Empty);
-					strOutputFileName += strIntermediatePath;
+					strOutputFolder += strIntermediatePath;
 				}
 
 				// The output folder, including any preserved subfolders, is created ahead of time
 				// so the decryptor can write the file.
-				if (!Directory.Exists(strOutputFileName))
+				if (!Directory.Exists(strOutputFolder))
 				{
-					Directory.CreateDirectory(strOutputFileName);
+					Directory.CreateDirectory(strOutputFolder);
 				}
 
-				strFileName = strOutputFileName + "\\";
+				strFileName = strOutputFolder + "\\";
 				if (strFileNameOnly.Equals("*"))
 					strFileNameOnly = Path.GetFileNameWithoutExtension(InputFile);
 				if (strFileExtension.Equals(".*"))
@@ -224,28 +224,28 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 		/// <summary>
 		/// This function resolves the source file name according to the expression specified
 		/// </summary>
-		/// <param name="regExpr">Source file expression</param>
-		/// <param name="fileName">Destination file name</param>
-		public string ResolveFileName(string regExpr, string fileName)
+		/// <param name="fileMask">Output file name with wildcards</param>
+		/// <param name="fileName">Input file name</param>
+		public string ResolveFileName(string fileMask, string fileName)
 		{
 			StringBuilder outputFileName = new StringBuilder();
 			try
 			{
 				// A pattern without an extension borrows the input file's extension, so "out?"
 				// with "ab.txt" is treated as "out?.txt".
-				if (!Path.HasExtension(regExpr))
+				if (!Path.HasExtension(fileMask))
 				{
-					regExpr += Path.GetExtension(fileName);
+					fileMask += Path.GetExtension(fileName);
 				}
 
 				fileName = Path.GetFileNameWithoutExtension(fileName);
 				bool printRestOfTheCharacters = true;
 				int outputFilechrPosition = 0;
-				for (int i = 0; i < regExpr.Length; i++)
+				for (int i = 0; i < fileMask.Length; i++)
 				{
 					// '?' copies the input character at the same index as the pattern; past the
 					// end of the name it adds nothing, and after a '*' it is dropped.
-					if (regExpr[i] == '?')
+					if (fileMask[i] == '?')
 					{
 						if (printRestOfTheCharacters && i < fileName.Length)
 						{
@@ -253,9 +253,9 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 							outputFilechrPosition++;
 						}
 					}
-					else if (regExpr[i] == '*')
+					else if (fileMask[i] == '*')
 					{
-						if (printRestOfTheCharacters && i < fileName.Length && !regExpr.EndsWith("*"))
+						if (printRestOfTheCharacters && i < fileName.Length && !fileMask.EndsWith("*"))
 						{
 							// With text after the '*', the input tail is appended from the current
 							// output position. Example: "x*.txt" on "abc.txt" gives "x" then "bc", i.e.
@@ -274,7 +274,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 					else
 					{
 						// Literal characters are inserted at the tracked position.
-						outputFileName.Insert(outputFilechrPosition, regExpr[i].ToString());
+						outputFileName.Insert(outputFilechrPosition, fileMask[i].ToString());
 						outputFilechrPosition++;
 					}
 				}

@@ -48,11 +48,11 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                 // The source may list several patterns joined by '|'. Only the first one decides
                 // whether a folder was given. For example, "C:\in\*.pgp|C:\in\*.gpg" checks only
                 // "C:\in".
-                string[] tRSource = rSource.Split('|');
-                string sourceFileName = Path.GetDirectoryName(tRSource[0]);
-                if (!string.IsNullOrEmpty(sourceFileName))
+                string[] sourcePatterns = rSource.Split('|');
+                string sourceFolderPath = Path.GetDirectoryName(sourcePatterns[0]);
+                if (!string.IsNullOrEmpty(sourceFolderPath))
                 {
-                    if (!Directory.Exists(sourceFileName))
+                    if (!Directory.Exists(sourceFolderPath))
                     {
                         throw new ActivityException(CryptographyErrors.FilesNotFound, R.ErrorFilesNotFound);
                     }
@@ -444,11 +444,11 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 
                 Progress = 90;
             }
-            catch (BelveNexException e1)
+            catch (BelveNexException aex)
             {
                 // BelveNex exceptions pass through unchanged, so their codes are not replaced by
                 // the generic CryptographyFailed.
-                throw (e1);
+                throw (aex);
             }
             catch (Exception e)
             {

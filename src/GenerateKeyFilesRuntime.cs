@@ -62,11 +62,11 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                 String publicKey = rsa.ToXmlString(false);
 
                 // write keys to files
-                using (var writer1 = new StreamWriter(_privateKeyFile, false))
-                    writer1.Write(privateKey);
+                using (var privateKeyWriter = new StreamWriter(_privateKeyFile, false))
+                    privateKeyWriter.Write(privateKey);
 
-                using (var writer2 = new StreamWriter(_publicKeyFile, false))
-                    writer2.Write(publicKey);
+                using (var publicKeyWriter = new StreamWriter(_publicKeyFile, false))
+                    publicKeyWriter.Write(publicKey);
             }
 
             /*progress update*/this.Progress = 90;

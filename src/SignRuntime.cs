@@ -35,12 +35,12 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                 string rSource = binder.RSource;
                 // Only the first '|'-separated pattern decides whether a source folder must exist.
                 // A bare pattern is anchored to the current directory instead.
-                string[] tRSource = rSource.Split('|');
-                string sourceFileName = Path.GetDirectoryName(tRSource[0]);
+                string[] sourcePatterns = rSource.Split('|');
+                string sourceFolderPath = Path.GetDirectoryName(sourcePatterns[0]);
 
-                if (!string.IsNullOrEmpty(sourceFileName))
+                if (!string.IsNullOrEmpty(sourceFolderPath))
                 {
-                    if (!Directory.Exists(sourceFileName))
+                    if (!Directory.Exists(sourceFolderPath))
                     {
                         throw new ActivityException(CryptographyErrors.FilesNotFound, R.ErrorFilesNotFound);
                     }
@@ -250,9 +250,9 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 
                 Progress = 90;
             }
-            catch (BelveNexException e1)
+            catch (BelveNexException aex)
             {
-                throw (e1);
+                throw (aex);
             }
             catch (Exception e)
             {

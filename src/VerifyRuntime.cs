@@ -32,10 +32,10 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                 var vc = new VerifyConstruct();
 
                 //get and validate source
-                String sourceFile = binder.RSource;
+                String source = binder.RSource;
                 // The source may hold several patterns separated by '|'; only the first one's
                 // folder is checked for existence.
-                var files = sourceFile.Split('|');
+                var files = source.Split('|');
                 // A bare file name has no directory part, so it is resolved against the current
                 // directory instead of being checked.
                 String directory = Path.GetDirectoryName(files[0]);
@@ -45,21 +45,21 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                         throw new ActivityException(CryptographyErrors.FilesNotFound, AR.ErrorFilesNotFound);
                 }
                 else
-                    sourceFile = string.Format(@"{0}\{1}", Environment.CurrentDirectory, sourceFile);
+                    source = string.Format(@"{0}\{1}", Environment.CurrentDirectory, source);
 
                 //get and validate destination
-                String destDir = binder.Destination;
-                if (!String.IsNullOrEmpty(destDir))
+                String destination = binder.Destination;
+                if (!String.IsNullOrEmpty(destination))
                 {
                     // The parent of the destination is checked; a missing parent folder is created
                     // rather than treated as an error.
-                    String destDrive = Path.GetDirectoryName(destDir);
-                    if (String.IsNullOrEmpty(destDrive))
-                        destDir = string.Format(@"{0}\{1}", Environment.CurrentDirectory, destDir);
+                    String destinationFolder = Path.GetDirectoryName(destination);
+                    if (String.IsNullOrEmpty(destinationFolder))
+                        destination = string.Format(@"{0}\{1}", Environment.CurrentDirectory, destination);
                     else
                     {
-                        if (!Directory.Exists(destDrive))
-                            Directory.CreateDirectory(destDrive);
+                        if (!Directory.Exists(destinationFolder))
+                            Directory.CreateDirectory(destinationFolder);
                     }
                 }
                 
@@ -107,18 +107,18 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                 // output file option
                 string removeExtension = binder.RemoveExtension;
 
-                // get the mark, if exit
-                string markString = string.Empty;
-                // A blank dataset name turns off result recording; resultMarkData stays null in
+                // get the result dataset name, if set
+                string resultDataset = string.Empty;
+                // A blank dataset name turns off result recording; resultDataSet stays null in
                 // that case and is only touched under the same check.
-                if (!String.IsNullOrWhiteSpace(binder.ResultDataset)) markString = binder.ResultDataset;
+                if (!String.IsNullOrWhiteSpace(binder.ResultDataset)) resultDataset = binder.ResultDataset;
                 #endregion
 
                 /* progress update */this.Progress = 30;
 
                 // The expanded list of files is fetched once here; its count drives both logging
                 // and the empty-input error below.
-                List<string> fileList = GetFileList(sourceFile, binder);
+                List<string> fileList = GetFileList(source, binder);
 
                 //log total file count
                 int totalCount = fileList.Count;
@@ -128,10 +128,10 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
 
                 // Column order here must match the CreateRow arguments in the loop, eight values
                 // per row.
-                DataSet resultMarkData = String.IsNullOrEmpty(markString) ? null : new DataSet(new[] { "Source", "Destination", "SignatureFile","SignType", "Signature","Validity", "Result", "Error" });
+                DataSet resultDataSet = String.IsNullOrEmpty(resultDataset) ? null : new DataSet(new[] { "Source", "Destination", "SignatureFile","SignType", "Signature","Validity", "Result", "Error" });
 
-                /*start OpenPGOClient*/
-                OpenPgpClient freeOpt = new OpenPgpClient();
+                /*start OpenPgpClient*/
+                OpenPgpClient client = new OpenPgpClient();
 
                 foreach (var file in fileList)
                 {
@@ -149,7 +149,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                         // it.
                         fc.Result = true;
                         fc.Source = file;
-                        if (!String.IsNullOrEmpty(destDir))
+                        if (!String.IsNullOrEmpty(destination))
                         {
                             string destFile = fc.Source;//BEP-2525
                             if (!string.IsNullOrEmpty(removeExtension))
@@ -160,7 +160,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                             }
                             // The output name is built from the original source pattern so the
                             // folder structure can be kept relative to it.
-                            fc.Destination = GenerateOutputFileName(sourceFile, destFile, destDir, binder.PreserveFolderStructure);
+                            fc.Destination = GenerateOutputFileName(source, destFile, destination, binder.PreserveFolderStructure);
                             this.Log(AR.ActivityRunningCryptographyVerify, fc.Source, fc.Destination);
                         }
                         else
@@ -168,7 +168,7 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                             this.Log(AR.ActivityRunningCryptographyVerifyDetached, fc.Source, vc.SignatureFile);
                         }
                         // File option checks only apply when an output file is written.
-                        if (!String.IsNullOrEmpty(destDir)) CheckFileOptions(binder, fc);
+                        if (!String.IsNullOrEmpty(destination)) CheckFileOptions(binder, fc);
 
                         // A skipped file still produces a row, built from this empty dataset plus
                         // fc.Result and fc.Error.
@@ -177,8 +177,8 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                         {
                             vc.Source = fc.Source;
                             vc.Destination = fc.Destination;
-                            currRow = freeOpt.Verify(vc);
-                            if (!String.IsNullOrEmpty(destDir))
+                            currRow = client.Verify(vc);
+                            if (!String.IsNullOrEmpty(destination))
                             {
                                 // The archive flag is only touched when verification actually
                                 // produced the output file.
@@ -191,8 +191,8 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                                 }
                             }
                         }
-                        /*increase result mark data row*/
-                        if (!String.IsNullOrEmpty(markString)) resultMarkData.Rows.Add(resultMarkData.CreateRow(currRow.Source, currRow.Destination, currRow.SignatureFile, currRow.SignType, currRow.Signature, currRow.Validity, fc.Result, fc.Error));
+                        /*add result data row*/
+                        if (!String.IsNullOrEmpty(resultDataset)) resultDataSet.Rows.Add(resultDataSet.CreateRow(currRow.Source, currRow.Destination, currRow.SignatureFile, currRow.SignType, currRow.Signature, currRow.Validity, fc.Result, fc.Error));
                     }
                     else
                     {
@@ -202,9 +202,9 @@ namespace BelveNex.Plugins.Cryptography.Runtime.Activities.Cryptography
                 /*progress update*/
                 this.Progress = 85;
 
-                /*create result mark data set object*/
-                if (!String.IsNullOrEmpty(markString))
-                    CreateDataset(markString, resultMarkData);
+                /*create result data set object*/
+                if (!String.IsNullOrEmpty(resultDataset))
+                    CreateDataset(resultDataset, resultDataSet);
 
                 // No matching files is reported through Muffle after the dataset is created, so an
                 // empty dataset is still produced.
